@@ -104,7 +104,6 @@ int niBluetoothDTM_OpenVISASession(const char *resourceName, void **handle)
     size_t length = strlen(resourceName);
     char path[4096];
     Session *session;
-    int status;
 
     *handle = NULL;
     if (length <= 4 + 7 || length - 11 >= sizeof path || strncasecmp(resourceName, "ASRL", 4) != 0 ||
@@ -116,20 +115,15 @@ int niBluetoothDTM_OpenVISASession(const char *resourceName, void **handle)
     session = malloc(sizeof *session);
     session->fd = open(path, O_RDWR | O_NOCTTY);
     session->timeoutMs = 2000;
-    if (session->fd < 0)
+    if (session->fd >= 0 && niBluetoothDTM_ConfigureVISASerialSettings(session, 8, 9600, 0, 10, 0) == 0)
     {
-        free(session);
-        return ERROR_OPEN;
+        *handle = session;
+        return 0;
     }
-    status = niBluetoothDTM_ConfigureVISASerialSettings(session, 8, 9600, 0, 10, 0);
-    if (status < 0)
-    {
+    if (session->fd >= 0)
         close(session->fd);
-        free(session);
-        return ERROR_OPEN;
-    }
-    *handle = session;
-    return 0;
+    free(session);
+    return ERROR_OPEN;
 }
 
 int niBluetoothDTM_CloseVISASession(void *handle)
