@@ -125,7 +125,6 @@ namespace NationalInstruments.BluetoothDtm.Internal
         
         internal static int GetErrorString(NIBluetoothDtmHandle bluetoothDtmHandle, int errorCode, out string errorMessage)
         {
-            errorMessage = String.Empty;
             StringBuilder builder = new StringBuilder(ErrorMessageLength);
             int returnValue = GetErrorStringNative(bluetoothDtmHandle, errorCode, builder, ErrorMessageLength);
             errorMessage = builder.ToString();
