@@ -76,11 +76,8 @@ namespace NationalInstruments.BluetoothDtm.Internal
 
         internal int CreateCustomCommand(int[] opCode,int[] commandParameters, ref int[] returnParameters)
         {
-            int status;
-            int zeroSizeArray = 0;
-            int actualArraySize = 0;
-            int[] nullArray = null;
-            status = TestForError(NIBluetoothDtmNativeMethods.CreateCustomCommand(_bluetoothDtmHandle, opCode, opCode.Length, commandParameters, commandParameters.Length, ref nullArray, zeroSizeArray, out actualArraySize));
+            int actualArraySize;
+            int status = TestForError(NIBluetoothDtmNativeMethods.CreateCustomCommand(_bluetoothDtmHandle, opCode, opCode.Length, commandParameters, commandParameters.Length, null, 0, out actualArraySize));
 
             if (status >= 0)
             {
@@ -89,7 +86,7 @@ namespace NationalInstruments.BluetoothDtm.Internal
                     returnParameters = new int[actualArraySize];
                 }
 
-                status = TestForError(NIBluetoothDtmNativeMethods.CreateCustomCommand(_bluetoothDtmHandle, opCode, opCode.Length, commandParameters, commandParameters.Length, ref returnParameters, returnParameters.Length, out actualArraySize));
+                status = TestForError(NIBluetoothDtmNativeMethods.CreateCustomCommand(_bluetoothDtmHandle, opCode, opCode.Length, commandParameters, commandParameters.Length, returnParameters, returnParameters.Length, out actualArraySize));
             }
             return status;
         }

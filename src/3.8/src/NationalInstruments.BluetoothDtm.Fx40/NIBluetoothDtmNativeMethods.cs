@@ -98,7 +98,7 @@ namespace NationalInstruments.BluetoothDtm.Internal
             return HciReadBluetoothDeviceAddressNative(bluetoothDtmHandle, out bluetoothDeviceAddress, out status);
         }
         
-        internal static int CreateCustomCommand(NIBluetoothDtmHandle bluetoothDtmHandle, int[] opCode, int opCodeLength, int[] commandParameters, int commandParameterLength, ref int[] returnParameters, int arraySize, out int actualArraySize)
+        internal static int CreateCustomCommand(NIBluetoothDtmHandle bluetoothDtmHandle, int[] opCode, int opCodeLength, int[] commandParameters, int commandParameterLength, int[] returnParameters, int arraySize, out int actualArraySize)
         {
             return CreateCustomCommandNative(bluetoothDtmHandle, opCode, opCodeLength, commandParameters, commandParameterLength, returnParameters, arraySize, out actualArraySize);
         }
